@@ -426,7 +426,7 @@ namespace IxleNix
 		{
 			try
 			{
-				string path = Application.UserAppDataPath + "\\servers.xml";
+				string path = System.IO.Path.Combine(Application.UserAppDataPath, "servers.xml");
 				System.Xml.Serialization.XmlSerializer reader =
 					new System.Xml.Serialization.XmlSerializer(typeof(Servers));
 
@@ -681,7 +681,7 @@ namespace IxleNix
         {
             try
             {
-                string path = Application.UserAppDataPath + "\\servers.xml";
+                string path = System.IO.Path.Combine(Application.UserAppDataPath, "servers.xml");
                 System.Xml.Serialization.XmlSerializer writer =
                     new System.Xml.Serialization.XmlSerializer(typeof(Servers));
 
