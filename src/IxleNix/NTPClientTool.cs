@@ -242,10 +242,10 @@ namespace IxleNix
 			data[0] = 0x1B; // LI = 0, VN = 3, Mode = 3
 
 			_socket.ReceiveTimeout = 3000;
-			_socket.SendTo(data, sep);
 
 			try
 			{
+				_socket.SendTo(data, sep);
 				int retVal = _socket.Receive(received);
 				lstResults.Items.Add("Response Received");
 				lstResults.Items.Add("");

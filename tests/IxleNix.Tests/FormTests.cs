@@ -74,6 +74,7 @@ namespace IxleNix.Tests
 		[Theory]
 		[InlineData("no such host", "Could not resolve address no such host")]
 		[InlineData("127.0.0.2", "Timeout Occurred")]
+		[InlineData("255.255.255.255", "Timeout Occurred")]
 		public void Query_NoAnswer_ReportsErrorAndIsNotRemembered(string server, string error)
 		{
 			frmNTPtest form = Start();
