@@ -284,7 +284,7 @@ namespace IxleNix
 			DateTime serverSysTime = new DateTime();
 			getTimeFromNTPinfo(ref serverSysTime, sysTime);
 
-			string dateFormat = "yyyy/MM/dd hh:mm:ss fff";
+			string dateFormat = "yyyy/MM/dd HH:mm:ss fff";
 
 			Int32 num1 = (int)(delay / 1000);
 			Int32 num2 = (int)(delay % 1000);

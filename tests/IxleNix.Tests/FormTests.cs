@@ -115,13 +115,16 @@ namespace IxleNix.Tests
 		}
 
 		[Fact]
-		public void NTPtime_DecodesLeapDay()
+		public void NTPreply_ListsLeapDayAfternoonIn24HourTime()
 		{
-			DateTime expected = new DateTime(2024, 2, 29, 13, 14, 15, 16, DateTimeKind.Utc);
-			object[] args = { new DateTime(), (ulong)(expected - new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds };
-			typeof(frmNTPtest).GetMethod("getTimeFromNTPinfo", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(new frmNTPtest(), args);
+			byte[] data = new byte[48];
+			uint seconds = (uint)(new DateTime(2024, 2, 29, 13, 14, 15, DateTimeKind.Local).ToUniversalTime() - new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+			BitConverter.GetBytes(seconds).Reverse().ToArray().CopyTo(data, 40);
+			data[44] = 0x80;
+			frmNTPtest form = new frmNTPtest();
+			typeof(frmNTPtest).GetMethod("ProcessNTPdata", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, new object[] { data });
 
-			Assert.Equal(expected, ((DateTime)args[0]).ToUniversalTime());
+			Assert.Contains("Xmt     : 2024/02/29 13:14:15 500", Items(form, "lstResults"));
 		}
 
 		[Fact]
