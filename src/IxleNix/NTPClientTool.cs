@@ -271,7 +271,7 @@ namespace IxleNix
 			ulong xmtTime = getTotalMilliSecondsFromNTP(data, 40);
 			ulong sysTime = getTotalMilliSecondsFromNTP(timeData, 0);
 
-			uint delay = (uint)(((sysTime - orgTime) - (recTime - xmtTime)) / 2);
+			uint delay = (uint)(((sysTime - orgTime) - (xmtTime - recTime)) / 2);
 
 			DateTime serverRefTime = new DateTime();
 			getTimeFromNTPinfo(ref serverRefTime, refTime);

@@ -114,17 +114,40 @@ namespace IxleNix.Tests
 			Assert.Equal("b", servers.GetServer(1).Address);
 		}
 
+		static void PutTime(byte[] data, int offset, DateTime time)
+		{
+			uint seconds = (uint)(time.ToUniversalTime() - new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+			BitConverter.GetBytes(seconds).Reverse().ToArray().CopyTo(data, offset);
+		}
+
+		static string[] ListReply(byte[] data)
+		{
+			frmNTPtest form = new frmNTPtest();
+			typeof(frmNTPtest).GetMethod("ProcessNTPdata", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, new object[] { data });
+			return Items(form, "lstResults");
+		}
+
 		[Fact]
 		public void NTPreply_ListsLeapDayAfternoonIn24HourTime()
 		{
 			byte[] data = new byte[48];
-			uint seconds = (uint)(new DateTime(2024, 2, 29, 13, 14, 15, DateTimeKind.Local).ToUniversalTime() - new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
-			BitConverter.GetBytes(seconds).Reverse().ToArray().CopyTo(data, 40);
+			PutTime(data, 40, new DateTime(2024, 2, 29, 13, 14, 15, DateTimeKind.Local));
 			data[44] = 0x80;
-			frmNTPtest form = new frmNTPtest();
-			typeof(frmNTPtest).GetMethod("ProcessNTPdata", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, new object[] { data });
 
-			Assert.Contains("Xmt     : 2024/02/29 13:14:15 500", Items(form, "lstResults"));
+			Assert.Contains("Xmt     : 2024/02/29 13:14:15 500", ListReply(data));
+		}
+
+		[Fact]
+		public void NTPreply_DelayLeavesOutTimeHeldByServer()
+		{
+			// sent 3 s ago, held by the server for 1 s: (3 - 1) / 2 = 1 s
+			byte[] data = new byte[48];
+			DateTime sent = DateTime.Now.AddSeconds(-3);
+			PutTime(data, 24, sent);
+			PutTime(data, 32, sent.AddSeconds(1));
+			PutTime(data, 40, sent.AddSeconds(2));
+
+			Assert.Matches(@"^Delay   : 1\.\d{3}$", ListReply(data).Last());
 		}
 
 		[Fact]
