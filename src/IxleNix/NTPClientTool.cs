@@ -281,13 +281,13 @@ namespace IxleNix
 			getTimeFromNTPinfo(ref serverRecTime, recTime);
 			DateTime serverXmtTime = new DateTime();
 			getTimeFromNTPinfo(ref serverXmtTime, xmtTime);
-			DateTime serverSysTime = new DateTime();
-			getTimeFromNTPinfo(ref serverSysTime, sysTime);
+			DateTime localSysTime = new DateTime();
+			getTimeFromNTPinfo(ref localSysTime, sysTime);
 
 			string dateFormat = "yyyy/MM/dd HH:mm:ss fff";
 
-			Int32 num1 = (int)(delay / 1000);
-			Int32 num2 = (int)(delay % 1000);
+			Int32 delaySeconds = (int)(delay / 1000);
+			Int32 delayMilliSeconds = (int)(delay % 1000);
 
 			lstResults.Items.Add("LI      : " + GetLeapIndicator(data).ToString());
 			lstResults.Items.Add("Version : " + GetVersion(data).ToString());
@@ -299,8 +299,8 @@ namespace IxleNix
 			lstResults.Items.Add("Org     : " + serverOrgTime.ToString(dateFormat));
 			lstResults.Items.Add("Rec     : " + serverRecTime.ToString(dateFormat));
 			lstResults.Items.Add("Xmt     : " + serverXmtTime.ToString(dateFormat));
-			lstResults.Items.Add("Sys     : " + serverSysTime.ToString(dateFormat));
-			lstResults.Items.Add("Delay   : " + num1.ToString() + "." + num2.ToString("D3"));
+			lstResults.Items.Add("Sys     : " + localSysTime.ToString(dateFormat));
+			lstResults.Items.Add("Delay   : " + delaySeconds.ToString() + "." + delayMilliSeconds.ToString("D3"));
 		}
 
 		/// <summary>
@@ -328,8 +328,8 @@ namespace IxleNix
 		/// <returns></returns>
 		private int GetVersion(byte[] data)
 		{
-			int leap = data[0] >> 3 & 0x7;
-			return leap;
+			int version = data[0] >> 3 & 0x7;
+			return version;
 		}
 
 		/// <summary>
@@ -502,32 +502,32 @@ namespace IxleNix
 
 		private ulong getTotalMilliSecondsFromNTP(byte[] ntpData, int offset)
 		{
-			uint secondsSinceJanOne2000 = getSecondsFromNTP(ntpData, offset);
+			uint secondsSinceJanOne1900 = getSecondsFromNTP(ntpData, offset);
 			uint milliSeconds = getMilliSecondsFromNTP(ntpData, offset + 4);
 
-			ulong totalMilli = (1000 * (ulong)secondsSinceJanOne2000) + (ulong)milliSeconds;
+			ulong totalMilli = (1000 * (ulong)secondsSinceJanOne1900) + (ulong)milliSeconds;
 
 			return totalMilli;
 		}
 
 		private uint getSecondsFromNTP(byte[] ntpData, int offset)
 		{
-			uint timeSinceJanOne2000 = (uint)16777216 * ntpData[offset];
-			timeSinceJanOne2000 += (uint)65536 * ntpData[offset + 1];
-			timeSinceJanOne2000 += (uint)256 * ntpData[offset + 2];
-			timeSinceJanOne2000 += ntpData[offset + 3];
+			uint timeSinceJanOne1900 = (uint)16777216 * ntpData[offset];
+			timeSinceJanOne1900 += (uint)65536 * ntpData[offset + 1];
+			timeSinceJanOne1900 += (uint)256 * ntpData[offset + 2];
+			timeSinceJanOne1900 += ntpData[offset + 3];
 
-			return timeSinceJanOne2000;
+			return timeSinceJanOne1900;
 		}
 
 		private uint getMilliSecondsFromNTP(byte[] ntpData, int offset)
 		{
-			uint extra = (uint)16777216 * ntpData[offset];
-			extra += (uint)65536 * ntpData[offset + 1];
-			extra += (uint)256 * ntpData[offset + 2];
-			extra += ntpData[offset + 3];
+			uint fraction = (uint)16777216 * ntpData[offset];
+			fraction += (uint)65536 * ntpData[offset + 1];
+			fraction += (uint)256 * ntpData[offset + 2];
+			fraction += ntpData[offset + 3];
 
-			uint milliSeconds = (uint)(((double)extra / 4294967295.0) * 1000);
+			uint milliSeconds = (uint)(((double)fraction / 4294967295.0) * 1000);
 
 			return milliSeconds;
 		}
