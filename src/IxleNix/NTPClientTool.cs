@@ -232,7 +232,6 @@ namespace IxleNix
 
 			IPAddress addr = addresslist[0];
 			IPEndPoint ep = new IPEndPoint(addr, 123); //A NTP Server is normally on UDP Port 123
-			EndPoint sep = (EndPoint)ep;
 
 			byte[] timeData = new byte[8];
 			getLocalNTPtime(ref timeData);
@@ -245,13 +244,13 @@ namespace IxleNix
 
 			try
 			{
-				_socket.SendTo(data, sep);
-				int retVal = _socket.Receive(received);
+				_socket.SendTo(data, ep);
+				_socket.Receive(received);
 				lstResults.Items.Add("Response Received");
 				lstResults.Items.Add("");
 				ProcessNTPdata(received);
 			}
-			catch (SocketException ex)
+			catch (SocketException)
 			{
 				lstResults.Items.Add("Timeout Occurred");
 				return false;
@@ -377,9 +376,6 @@ namespace IxleNix
 		/// <returns></returns>
 		private string GetRefID(byte[] data)
 		{
-			byte[] refID = new byte[4];
-			System.Array.Copy(data, 12, refID, 0, 4);
-
 			string refIDstring;
 
 			refIDstring = data[12].ToString() + "." + data[13].ToString() + "." + data[14].ToString() + "." + data[15].ToString();
@@ -434,7 +430,7 @@ namespace IxleNix
 				_servers = (Servers)reader.Deserialize(textReader);
 				textReader.Close();
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 			}
 		}
@@ -495,7 +491,7 @@ namespace IxleNix
 				NTPtime[6] = (byte)(rest / 256);
 				NTPtime[7] = (byte)(rest % 256);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 			}
 		}
@@ -505,7 +501,7 @@ namespace IxleNix
 			uint secondsSinceJanOne1900 = getSecondsFromNTP(ntpData, offset);
 			uint milliSeconds = getMilliSecondsFromNTP(ntpData, offset + 4);
 
-			ulong totalMilli = (1000 * (ulong)secondsSinceJanOne1900) + (ulong)milliSeconds;
+			ulong totalMilli = (1000 * (ulong)secondsSinceJanOne1900) + milliSeconds;
 
 			return totalMilli;
 		}
@@ -527,7 +523,7 @@ namespace IxleNix
 			fraction += (uint)256 * ntpData[offset + 2];
 			fraction += ntpData[offset + 3];
 
-			uint milliSeconds = (uint)(((double)fraction / 4294967295.0) * 1000);
+			uint milliSeconds = (uint)((fraction / 4294967295.0) * 1000);
 
 			return milliSeconds;
 		}
@@ -689,7 +685,7 @@ namespace IxleNix
                 writer.Serialize(textWriter, this);
                 textWriter.Close();
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
         }
